@@ -44,14 +44,15 @@ namespace Isohelz3Data
         /// <returns></returns>
         public Board ResetBoard()
         {
-            // currentTile is left at its default of 0 here, not 9, and the key starts with only
-            // the side-to-move term.
+            // The first move is free (currentTile 9, whose key term is zero), so the key starts with
+            // only the side-to-move term.
             Board board = new Board(); //initiate board
 
             board.pieces = new GameState[9, 9]; //create a blank 9 by 9 array, default initialises to None
             board.wonTile = new GameState[9];
             board.wonGame = GameState.None;
 
+            board.currentTile = 9;
             board.isPlayerWhite = true;
 
             //initialise zobrist key
@@ -171,6 +172,7 @@ namespace Isohelz3Data
             //change the pieces array to the turn
             pieces[move.GetTile(), move.GetCell()] = isPlayerWhite ? GameState.White : GameState.Black;
 
+            zobristKey ^= ZobristHashing.pieceArray[isPlayerWhite ? 0 : 1, move.GetTile() * 9 + move.GetCell()];
             zobristKey ^= ZobristHashing.whiteToMove;
             zobristKey ^= ZobristHashing.currentTile[currentTile];
 
@@ -198,6 +200,14 @@ namespace Isohelz3Data
         /// </summary>
         public void UnmakeMove(Move move)
         {
+            // A won tile first gets back the piece terms that UpdateWonTile took out, then the
+            // moved piece's term leaves the key.
+            if (wonTile[move.GetTile()] == GameState.White || wonTile[move.GetTile()] == GameState.Black)
+                for (int k = 0; k < 9; k++)
+                    if (pieces[move.GetTile(), k] != GameState.None)
+                        zobristKey ^= ZobristHashing.pieceArray[(int)pieces[move.GetTile(), k] - 1, move.GetTile() * 9 + k];
+
+            zobristKey ^= ZobristHashing.pieceArray[isPlayerWhite ? 1 : 0, move.GetTile() * 9 + move.GetCell()];
             pieces[move.GetTile(), move.GetCell()] = GameState.None;
 
             //Update zobristkey
@@ -421,8 +431,7 @@ namespace Isohelz3Data
         /// <returns>The cloned board</returns>
         public Board Clone()
         {
-            // Arrays are copied so moves on the clone leave this board alone; the zobrist key is
-            // not copied and stays 0.
+            // Arrays are copied so moves on the clone leave this board alone.
             return new Board
             {
                 pieces = (GameState[,])pieces.Clone(),
@@ -431,7 +440,8 @@ namespace Isohelz3Data
                 wonGame = wonGame,
                 currentTile = currentTile,
 
-                isPlayerWhite = isPlayerWhite
+                isPlayerWhite = isPlayerWhite,
+                zobristKey = zobristKey
             };
         }
 
