@@ -91,14 +91,12 @@ namespace Isohelz3Data
 
             rootMoves = new List<Move>();
 
-            // UnmakeMove clears the game result, so no move is tried on a decided game.
-            foreach (Move move in board.wonGame == GameState.None ? GenerateMoves() : rootMoves)
-            {
-                // A move leading to the position of a kept move under a rotation or a reflection
-                // is skipped.
-                if (!rootMoves.Exists(kept => board.CompareMove(kept, move)))
-                    rootMoves.Add(move);
-            }
+            // UnmakeMove clears the game result, so no move is tried on a decided game; a move
+            // leading to the position of a kept move under a rotation or a reflection is skipped.
+            if (board.wonGame == GameState.None)
+                foreach (Move move in GenerateMoves())
+                    if (!rootMoves.Exists(kept => board.CompareMove(kept, move)))
+                        rootMoves.Add(move);
 
             int eval = 0;
 
