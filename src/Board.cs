@@ -149,7 +149,7 @@ namespace Isohelz3Data
                 {
                     //get the 3 row, column or diagonal of the game
                     tiles[j] = wonTile[WinningConfigurations[i, j]];
-                    if (tiles[j] == GameState.None || (j > 0 && tiles[j] != tiles[j - 1])) //check if there is nothing there or the past is different to the current
+                    if (tiles[j] == GameState.None || tiles[j] == GameState.Drawn || (j > 0 && tiles[j] != tiles[j - 1])) //check if there is nothing or a draw there or the past is different to the current
                         break; //stop checking
                     //if checked all three and they are the same then game won
                     if (j == 2 && tiles[j] == tiles[0])

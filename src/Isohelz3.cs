@@ -243,9 +243,9 @@ namespace Isohelz3Data
                             board.Print();
                         }
 
-                        // The divisor is the score minus 600; a score of exactly 600 would divide
-                        // by zero.
-                        tileScore[tile] += forks * 10000 / (tileScore[tile] - 600); //creates a 10k bonus to fork the game once, reaching the next max value of a single tile winning, this value decays;
+                        // The bonus takes the side of the score and grows as its size nears 600,
+                        // where the divisor would be zero.
+                        tileScore[tile] += System.Math.Sign(tileScore[tile]) * forks * 10000 / (600 - System.Math.Abs(tileScore[tile])); //creates a 10k bonus to fork the game once, reaching the next max value of a single tile winning, this value decays;
                     }
 
                     if (board.pieces[tile, tile] == GameState.None)
@@ -299,10 +299,9 @@ namespace Isohelz3Data
                     configTileScore += tileValue;
                 }
 
-                // This leaves the loop, so lines after the first with decisive tiles for both
-                // sides are not scored.
+                // A line with decisive tiles for both sides is skipped; the later lines still count.
                 if (configDecisiveWhite & configDecisiveBlack)
-                    break;
+                    continue;
 
                 if (filledTiles > 0)
                 {
@@ -320,9 +319,9 @@ namespace Isohelz3Data
             //tempo of moves
             if (board.currentTile == 9) //tempo of free moves
             {
-                // A free move moves the score by half of itself, up when White is to move, down
+                // A free move moves the score by half its size, up when White is to move, down
                 // when Black is.
-                boardScore += boardScore * ((board.isPlayerWhite) ? 1 : -1) / 2;
+                boardScore += System.Math.Abs(boardScore) * ((board.isPlayerWhite) ? 1 : -1) / 2;
             }
             else if (tileWon[board.currentTile] && System.Math.Sign(tileScore[board.currentTile]) == ((board.isPlayerWhite) ? 1 : -1)) //tempo of free tile advantage, target exists so can be sent to / from
             {

@@ -56,6 +56,11 @@ public class EngineTests
         Assert.True(engine.TimedSearch(2) > WinBound);
         Assert.Equal(15, best.tile);
         Assert.Equal(15, best.cell);
+
+        //tiles 0 to 2 drawn leave the game open
+        engine.ReceiveBoard("121121121122122122211211211" + new string('0', 54) + " w 9");
+        engine.TimedSearch(2);
+        Assert.InRange(best.tile, 3, 8);
     }
 
     [Fact]
@@ -81,11 +86,37 @@ public class EngineTests
     public void EvaluateFavoursTheSideHoldingTheCentre(GameState colour, int sign)
     {
         ZobristHashing.Initialize();
+        //the first line, tiles 0 to 2, holds a won tile of each side and must not end the count
         Board board = new Board().ResetBoard();
         for (int cell = 3; cell < 6; cell++)
+        {
             board.pieces[4, cell] = colour;
-        board.IsTileFull(4);
+            board.pieces[0, cell] = colour;
+            board.pieces[1, cell] = colour == GameState.White ? GameState.Black : GameState.White;
+        }
+        for (int tile = 0; tile < 9; tile++)
+            board.IsTileFull(tile);
 
         Assert.True(Isohelz3.Evaluate(board) * sign > 0);
+    }
+
+    [Theory]
+    [InlineData(4)]
+    [InlineData(9)]
+    public void EvaluateScoresBothColoursAlike(int currentTile)
+    {
+        //two in a line in tile 4 with open lines beside it, for White to move, then for Black to move
+        int[] scores = new int[2];
+        for (int side = 0; side < 2; side++)
+        {
+            Board board = new Board().ResetBoard();
+            board.pieces[4, 0] = board.pieces[4, 1] = side == 0 ? GameState.White : GameState.Black;
+            board.isPlayerWhite = side == 0;
+            board.currentTile = currentTile;
+            scores[side] = Isohelz3.Evaluate(board);
+        }
+
+        Assert.True(scores[0] > 0);
+        Assert.Equal(-scores[0], scores[1]);
     }
 }
