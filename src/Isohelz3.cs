@@ -294,9 +294,7 @@ namespace Isohelz3Data
                         filledTiles++;
                     }
 
-                    int tileValue = tileScore[Board.WinningConfigurations[config, tile]];
-
-                    configTileScore += tileValue;
+                    configTileScore += tileScore[Board.WinningConfigurations[config, tile]];
                 }
 
                 // A line with decisive tiles for both sides is skipped; the later lines still count.
