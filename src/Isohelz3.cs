@@ -264,7 +264,7 @@ namespace Isohelz3Data
                 int whiteDecisive = 0;
                 int blackDecisive = 0;
 
-                int filledTiles = 0;
+                int tilesWorthKeeping = 0;
 
                 bool configDecisiveWhite = false;
                 bool configDecisiveBlack = false;
@@ -291,7 +291,7 @@ namespace Isohelz3Data
 
                     if (tileIsWorthKeeping[Board.WinningConfigurations[config, tile]])
                     {
-                        filledTiles++;
+                        tilesWorthKeeping++;
                     }
 
                     configTileScore += tileScore[Board.WinningConfigurations[config, tile]];
@@ -301,11 +301,11 @@ namespace Isohelz3Data
                 if (configDecisiveWhite & configDecisiveBlack)
                     continue;
 
-                if (filledTiles > 0)
+                if (tilesWorthKeeping > 0)
                 {
                     // Scales by the line's share of 2000, times 500 per tile held by both sides:
                     // 1000 with one such tile adds 250.
-                    configTileScore += ((int)((float)configTileScore / 2000 * 500) * filledTiles);
+                    configTileScore += ((int)((float)configTileScore / 2000 * 500) * tilesWorthKeeping);
                 }
 
                 // Averaged over the three tiles of the line.
