@@ -182,7 +182,7 @@ namespace Isohelz3Data
             UpdateWonGame();
 
             //update the playable tiles criteria
-            if (wonTile[move.GetCell()] > 0)
+            if (wonTile[move.GetCell()] != GameState.None)
                 currentTile = 9;
             else
                 currentTile = move.GetCell();
