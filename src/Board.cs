@@ -417,7 +417,7 @@ namespace Isohelz3Data
         public static int Sin(int input)
         {
             // Gives 0, 1, 0, -1 for inputs 0 to 3, so Sin(turns + 1) serves as the cosine;
-            // negative inputs keep a negative remainder and give 0 or 3 instead.
+            // negative inputs keep a negative remainder and always give 0.
             input %= 4;
 
             if (input % 2 != 1)
