@@ -261,9 +261,6 @@ namespace Isohelz3Data
             {
                 int configTileScore = 0;
 
-                int whiteDecisive = 0;
-                int blackDecisive = 0;
-
                 int tilesWorthKeeping = 0;
 
                 bool configDecisiveWhite = false;
